@@ -35,6 +35,7 @@ public static class LoomPrefab
         var part = Child(Child(visuals, group), name).gameObject;
         part.AddComponent<MeshFilter>().sharedMesh = new Mesh();
         var material = new Material();
+        material.SetColor("_Color", new Color(0, 0, 0.1f, 1));
         material.SetTexture("_EmissionTexture", new Texture2D(1, 1));
         material.SetColor("_EmissionColor", new Color(0.6f, 0, 1, 1));
         foreach (var property in new[] { "_NormalStrength", "_OffsetX", "_OffsetY", "_TilingX", "_TilingY" }) material.SetFloat(property, 0.5f);

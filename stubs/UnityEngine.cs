@@ -97,7 +97,6 @@ public sealed class MeshRenderer : Component
     public Material[] sharedMaterials { get => materials.ToArray(); set => materials = value.ToArray(); }
 }
 
-// Named shader properties.
 public sealed class Material : Object
 {
     readonly Dictionary<string, object> properties = new();
@@ -129,7 +128,7 @@ public sealed class Texture2D(int width, int height) : Texture
 
 public sealed class Camera : Component { public RenderTexture targetTexture; public void Render() { } }
 
-// What the game registered, whatever the path's case.
+// What the game registered, in any case.
 public static class Resources
 {
     static readonly Dictionary<string, Object> assets = new(StringComparer.OrdinalIgnoreCase);
