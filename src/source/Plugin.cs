@@ -20,7 +20,7 @@ namespace LoomReskin
 
         void Awake()
         {
-            var holder = gameObject; holder.hideFlags |= HideFlags.HideAndDontSave;
+            gameObject.hideFlags |= HideFlags.HideAndDontSave;
             Instance = this;
             try
             {
