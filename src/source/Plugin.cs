@@ -122,7 +122,7 @@ namespace LoomReskin
                     PreviewCapture.Save(probe, Path.Combine(Paths.BepInExRootPath, "LoomReskinPreview"));
                     Logger.LogInfo("Saved runtime render previews to BepInEx/LoomReskinPreview.");
                 }
-                catch (Exception preview) { Logger.LogWarning("Preview capture unavailable: " + preview.Message); }
+                catch (Exception e) { Logger.LogWarning("Preview capture unavailable: " + e.Message); }
                 Logger.LogInfo("SELF-CHECK PASS: " + expectedRenderers + " targeted renderers; original meshes and all "
                     + transforms.Length + " pivots preserved; authored visual parents resolved; repeated application safe.");
             }
